@@ -4,6 +4,7 @@ namespace Subassembly
 {
     using System;
     using System.IO;
+    using System.Linq;
     using System.Reflection;
     using Microsoft.CSharp;
     using System.CodeDom.Compiler;
@@ -43,8 +44,6 @@ namespace Subassembly
                 if (dllTime < codeFileTime)
                     recompileDll = true;
             }
-            else
-                return;
 
             if (recompileDll)
             {
@@ -108,7 +107,7 @@ namespace Subassembly
                 {
                     // Thrown from the static constructor, this surfaces as
                     // TypeInitializationException and the type stays unusable for the process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
         }

@@ -67,6 +67,9 @@ namespace Subassembly.Tests
 
             File.SetLastWriteTimeUtc(Template, built.AddMinutes(1));
             Assert.Contains("Redraw f91858fd5ada469198ad23adc27c4f0f", Run().Output);
+
+            File.Delete(Template);
+            Assert.Contains("Redraw f91858fd5ada469198ad23adc27c4f0f", Run().Output);
         }
 
         [Fact]
