@@ -99,9 +99,9 @@ namespace Subassembly
             CompilerParameters options = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             options.GenerateExecutable = false;
 
-            using (CSharpCodeProvider oCSharpCodePrivoder = new CSharpCodeProvider())
+            using (CSharpCodeProvider codeProvider = new CSharpCodeProvider())
             {
-                CompilerResults cr = oCSharpCodePrivoder.CompileAssemblyFromSource(options, sourceCodes);
+                CompilerResults cr = codeProvider.CompileAssemblyFromSource(options, sourceCodes);
 
                 if (cr.Errors.HasErrors)
                 {
