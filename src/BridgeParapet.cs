@@ -52,10 +52,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "f91858fd5ada469198ad23adc27c4f0f");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.4.1358.0");
 
-                string xamlAssemblyPartialName = "System.Windows.Forms.dll";
-                string xamlAssemblyStrongName = "Microsoft.CSharp.dll";
-                string mcadditemdllAssemblyPartialName = "System.dll";
-                string[] assembliesReferenced = { xamlAssemblyPartialName, xamlAssemblyStrongName, mcadditemdllAssemblyPartialName };
+                string[] assembliesReferenced = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old library is removed before compiling; if compilation then fails and
                 // throws, no library is left on disk.
