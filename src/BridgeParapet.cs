@@ -92,7 +92,7 @@ namespace Subassembly
 
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // The "true" argument asks the compiler to keep its temporary files.
+            // The "true" argument asks the compiler for debug information.
             CompilerParameters options = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             options.GenerateExecutable = false;
 
